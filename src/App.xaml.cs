@@ -400,13 +400,13 @@ namespace AgentNotifications
 
                 tbi.ToolTipText = GetToolTipText();
             });
-            // Discovery is re-queried every third tick, i.e. about every 6 seconds plus the time
-            // the ticks take.
+            // The mDNS query is re-sent every third tick, i.e. about every 6 seconds plus the time
+            // the ticks take. The clients and known URLs are kept.
             ic++;
             if (ic >= 3)
             {
                 ic = 0;
-                discovery.Requery();
+                discovery.Requery(false);
             }
             pollTimer.Start();
         }

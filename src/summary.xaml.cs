@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -28,6 +30,31 @@ namespace AgentNotifications
                 // Set on Loaded so the list shows the shared client collection.
                 view.Source = App.Clients;
             }
+        }
+
+        private CancellationTokenSource streams;
+
+        private async void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // Hiding the popup ends the live pictures; showing it loads each connected server's
+            // devices and streams their pictures until it is hidden again.
+            streams?.Cancel();
+            if (!IsVisible) return;
+            var token = (streams = new CancellationTokenSource()).Token;
+            foreach (var server in App.Clients.Where(p => p.connected).ToList())
+            {
+                await server.LoadDevicesAsync();
+                foreach (var device in server.Devices)
+                    _ = MjpegStream.StartAsync(server.client, device.MjpegPath, frame => device.Preview = frame, token);
+            }
+        }
+
+        private void DeviceToggle_Click(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            var device = (sender as FrameworkElement)?.DataContext as DeviceModel;
+            // Started without awaiting, on the server whose list holds the device.
+            App.Clients.FirstOrDefault(p => p.Devices.Contains(device))?.ToggleDeviceAsync(device);
         }
 
         private void Refresh_Click(object sender, RoutedEventArgs e)

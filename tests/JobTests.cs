@@ -17,7 +17,7 @@ namespace AgentNotifications.Tests
     [Collection("App")]
     public class JobTests
     {
-        const string Status = "{\"name\":\"Office\",\"unique\":\"u1\",\"armed\":true,\"devices\":5,\"active\":3,\"recording\":1}";
+        const string Status = "{\"name\":\"Office\",\"armed\":true,\"devices\":5,\"active\":3,\"recording\":1}";
 
         static void StatusServer(System.Net.HttpListenerContext ctx) =>
             TestServer.Reply(ctx, ctx.Request.RawUrl == "/command/getStatus" ? Status : "{}");
@@ -47,7 +47,7 @@ namespace AgentNotifications.Tests
         {
             using var server = new TestServer(StatusServer);
             var client = new ClientConnection(server.Url);
-            await Until(() => client.connected);
+            await Until(() => client.Summary != null);
             Assert.Equal("Office", client.DeviceName);
             Assert.Equal("Armed • 5 devices, 3 active, 1 Recording", client.Summary);
             client.Close();
@@ -68,8 +68,9 @@ namespace AgentNotifications.Tests
         {
             using var server = new TestServer(ctx => ctx.Response.StatusCode = 401);
             var client = new ClientConnection(server.Url);
-            await Until(() => client.NeedsAuthVisibility == Visibility.Visible);
+            await Until(() => client.Summary != null);
             Assert.Equal(LocRm.GetString("needslogin"), client.Summary);
+            Assert.Equal(Visibility.Visible, client.NeedsAuthVisibility);
 
             client.SetAuth("YTpi");
             await Until(() => { client.Ping(); return server.Requests.Any(r => r.Auth == "Basic YTpi"); });
@@ -143,15 +144,9 @@ namespace AgentNotifications.Tests
             discovery.NewDeviceEventHandler record = (url, isRemote, isSecure) => found.Add((url, isRemote, isSecure));
             Settings.Default.Servers = "http://one.example:8090/\r\n\r\nnot a url\r\nhttps://two.example/ ";
             discovery.NewDevice += record;
-            try
-            {
-                discovery.Requery(true);
-            }
-            catch (InvalidOperationException)
-            {
-                // The remote list is read first; the mDNS query after it needs discovery.Init,
-                // which the tests leave off the network.
-            }
+            // The remote list is read first. The mDNS query after it fails, as the tests never
+            // start mDNS (discovery.Init) and so stay off the network.
+            Record.Exception(() => discovery.Requery(true));
             discovery.NewDevice -= record;
             Assert.Equal(new[] { (new Uri("http://one.example:8090/"), true, false), (new Uri("https://two.example/"), true, true) }, found);
         }

@@ -117,8 +117,9 @@ namespace AgentNotifications.Tests
         {
             var encoder = new JpegBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(BitmapSource.Create(16, 16, 96, 96, PixelFormats.Gray8, null, new byte[256], 16)));
-            var jpeg = new MemoryStream();
-            encoder.Save(jpeg);
+            var stream = new MemoryStream();
+            encoder.Save(stream);
+            var jpeg = stream.ToArray();
             using var server = new TestServer(ctx =>
             {
                 ctx.Response.ContentType = "multipart/x-mixed-replace; boundary=frame";
@@ -126,7 +127,7 @@ namespace AgentNotifications.Tests
                 {
                     var head = Encoding.ASCII.GetBytes($"--frame\r\nContent-Type: image/jpeg\r\nContent-Length: {jpeg.Length}\r\n\r\n");
                     ctx.Response.OutputStream.Write(head, 0, head.Length);
-                    ctx.Response.OutputStream.Write(jpeg.ToArray(), 0, (int)jpeg.Length);
+                    ctx.Response.OutputStream.Write(jpeg, 0, jpeg.Length);
                 }
             });
             var camera = new DeviceModel { Id = 1 };

@@ -179,6 +179,8 @@ namespace AgentNotifications
                 else
                 {
                     SetNeedsAuth(false);
+                    // Other error statuses fail the refresh too, rather than being read as a status.
+                    response.EnsureSuccessStatusCode();
                     string value = await response.Content.ReadAsStringAsync();
                     UpdateStatus(value);
                     retryIndex = 0;

@@ -54,13 +54,21 @@ namespace AgentNotifications.Tests
         }
 
         [Fact]
-        public async Task UnreachableServerAsksToCheckTheFirewall()
+        public async Task UnreachableOrFailingServerAsksToCheckTheFirewall()
         {
             var client = new ClientConnection(new Uri($"http://localhost:{TestServer.FreePort()}/"));
             await Until(() => client.Summary != null);
             Assert.Equal(LocRm.GetString("checkfirewall"), client.Summary);
             Assert.Equal(Visibility.Collapsed, client.ConnectedVisibility);
             client.Close();
+
+            // An error status other than 401 is a failure too, not an empty status.
+            using var server = new TestServer(ctx => ctx.Response.StatusCode = 500);
+            var failing = new ClientConnection(server.Url);
+            await Until(() => failing.Summary != null);
+            Assert.Equal(LocRm.GetString("checkfirewall"), failing.Summary);
+            Assert.Equal(Visibility.Collapsed, failing.ConnectedVisibility);
+            failing.Close();
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace AgentNotifications
             var col = Settings.Default.Logins;
             for (var i = 0; i < col.Count; i++)
             {
-                if (col[i].StartsWith(url.AbsoluteUri))
+                if (col[i].StartsWith(url.AbsoluteUri + "="))
                 {
                     col.RemoveAt(i);
                     // Steps back so the entry that shifted into the removed slot is still checked.

@@ -122,11 +122,11 @@ namespace AgentNotifications
 
             var logins = Properties.Settings.Default.Logins;
             bool found = false;
-            // Entries have the form "url=auth"; the first one starting with this server's URL is
-            // replaced, otherwise one is appended.
+            // Entries have the form "url=auth"; the first one for this server's URL is replaced,
+            // otherwise one is appended.
             for (int i = 0; i < logins.Count; i++)
             {
-                if (logins[i].StartsWith(client.url.AbsoluteUri))
+                if (logins[i].StartsWith(client.url.AbsoluteUri + "="))
                 {
                     logins[i] = client.url.AbsoluteUri + "=" + auth;
                     found = true;

@@ -310,7 +310,7 @@ namespace AgentNotifications
                         // Every client whose id occurs more than once is dropped. Because earlier
                         // entries go first, the last copy survives. For example, with A, B and C
                         // sharing an id, A goes (3 copies), then B (2), and C stays (1).
-                        var l = Clients.Where(p => p.unique == client.unique);
+                        var l = Dispatcher.Invoke(() => Clients.ToList()).Where(p => p.unique == client.unique);
                         if (l.Count() > 1)
                         {
                             client.Close();
@@ -359,7 +359,8 @@ namespace AgentNotifications
                     }
                 }
                 
-                foreach (var client in Clients)
+                // Pings a copy taken on the UI thread, where discovery adds clients meanwhile.
+                foreach (var client in Dispatcher.Invoke(() => Clients.ToList()))
                 {
                     client.Ping();
                 }

@@ -66,7 +66,8 @@ namespace AgentNotifications
                 {
                     // Remove the blank and the last "
                     var key = pair[0].Trim().Trim(new char[] { '"' });
-                    var value = pair[1].Trim().Trim(new char[] { '"' });
+                    // Only the enclosing quotes, so an escaped quote at the end of the value stays.
+                    var value = System.Text.RegularExpressions.Regex.Replace(pair[1].Trim(), "^\"|\"$", "");
                     // Rremove \ of value
                     value = value.Replace("\\\"", "\"");
                     dic[key] = value;

@@ -434,8 +434,8 @@ namespace AgentNotifications
             {
                 var psi = new ProcessStartInfo(AppContext.BaseDirectory + "AgentController.exe",
                     "stop");
-                var p = Process.Start(psi);
-                p.WaitForExit(timeoutMilliseconds);
+                using (var p = Process.Start(psi))
+                    p.WaitForExit(timeoutMilliseconds);
             }
             catch
             {
@@ -455,8 +455,8 @@ namespace AgentNotifications
             {
                 var psi = new ProcessStartInfo(AppContext.BaseDirectory + "AgentController.exe",
                     "start");
-                var p = Process.Start(psi);
-                p.WaitForExit(timeoutMilliseconds);
+                using (var p = Process.Start(psi))
+                    p.WaitForExit(timeoutMilliseconds);
             }
             catch
             {

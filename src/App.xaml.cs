@@ -22,7 +22,7 @@ namespace AgentNotifications
         private static Mutex mutex;
         public static System.Drawing.Icon AgentIcon;
         private Timer pollTimer;
-        private int ic;
+        private int tickCount;
         public static TaskbarIcon tbi;
         private MenuItem stopService;
         private MenuItem startService;
@@ -32,12 +32,12 @@ namespace AgentNotifications
         {
             // Stays empty when lang.txt is missing, and is then passed as-is to both the URL and
             // LocRm.Init.
-            string l = "";
+            string lang = "";
 
-            string lp = AppContext.BaseDirectory+"lang.txt";
-            if (File.Exists(lp))
+            string langPath = AppContext.BaseDirectory+"lang.txt";
+            if (File.Exists(langPath))
             {
-                l = File.ReadAllText(lp);
+                lang = File.ReadAllText(langPath);
             }
 
             // Command-line switches are handled before the single-instance check, so /openlocal
@@ -52,12 +52,12 @@ namespace AgentNotifications
                         // Port 8090 is the default. current_port.txt overrides it and must hold
                         // only a whole number.
                         int port = 8090;
-                        string pp = AppContext.BaseDirectory + "Media/XML/current_port.txt";
-                        if (File.Exists(pp))
+                        string portPath = AppContext.BaseDirectory + "Media/XML/current_port.txt";
+                        if (File.Exists(portPath))
                         {
-                            port = Convert.ToInt32(File.ReadAllText(pp));
+                            port = Convert.ToInt32(File.ReadAllText(portPath));
                         }
-                        OpenHelper.Open( $"http://localhost:{port}/?lang=" + l);
+                        OpenHelper.Open( $"http://localhost:{port}/?lang=" + lang);
                         Current.Shutdown();
                         return;
                 }
@@ -65,14 +65,14 @@ namespace AgentNotifications
             // The named mutex in the Global namespace allows one tray instance per machine, across
             // all sessions. It is kept in a static field so it stays referenced, and held, for the
             // life of the process. A second instance exits at once, without showing an icon.
-            mutex = new Mutex(true, @"Global\AgentTrayApp", out var mresult);
-            if (!mresult)
+            mutex = new Mutex(true, @"Global\AgentTrayApp", out var createdNew);
+            if (!createdNew)
             {
                 Environment.Exit(0);
             }
             else
             {
-                LocRm.Init(l);
+                LocRm.Init(lang);
                 Init();
             }
         }
@@ -119,13 +119,13 @@ namespace AgentNotifications
             
             foreach (var lang in LocRm.Languages)
             {
-                var mil = new MenuItem
+                var languageItem = new MenuItem
                 {
                     Header = LocRm.GetLangName(lang),
                     Tag=lang
                 };
-                mil.Click += Mil2_Click;
-                langmenu.Items.Add(mil);
+                languageItem.Click += Language_Click;
+                langmenu.Items.Add(languageItem);
             }
             tbi.ContextMenu.Items.Add(langmenu);
 
@@ -183,7 +183,7 @@ namespace AgentNotifications
             tbi.ContextMenu.Items.Add(mi);
         }
 
-        private void Mil2_Click(object sender, RoutedEventArgs e)
+        private void Language_Click(object sender, RoutedEventArgs e)
         {
             if (sender is MenuItem mi)
             {
@@ -282,9 +282,9 @@ namespace AgentNotifications
         }
         private static string GetToolTipText()
         {
-            var mc = LocalClient;
+            var local = LocalClient;
             // No local client is reported as not running.
-            switch (mc?.status ?? ClientConnection.Status.NotRunning)
+            switch (local?.status ?? ClientConnection.Status.NotRunning)
             {
                 case ClientConnection.Status.NotRunning:
                     return LocRm.GetString("notrunning");
@@ -310,8 +310,8 @@ namespace AgentNotifications
                         // Every client whose id occurs more than once is dropped. Because earlier
                         // entries go first, the last copy survives. For example, with A, B and C
                         // sharing an id, A goes (3 copies), then B (2), and C stays (1).
-                        var l = Dispatcher.Invoke(() => Clients.ToList()).Where(p => p.unique == client.unique);
-                        if (l.Count() > 1)
+                        var sameUnique = Dispatcher.Invoke(() => Clients.ToList()).Where(p => p.unique == client.unique);
+                        if (sameUnique.Count() > 1)
                         {
                             client.Close();
                             using (var mre = new ManualResetEvent(false))
@@ -365,11 +365,10 @@ namespace AgentNotifications
                     client.Ping();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure ends this tick's cleanup and pings, but the icon and menu update and
                 // the timer restart below still run.
-                var s = ex.Message;
             }
 
             // System.Timers.Timer fires on a pool thread, so tray and menu changes go through the
@@ -377,12 +376,12 @@ namespace AgentNotifications
             Dispatcher.Invoke(() =>
             {
                 tbi.Icon = GetIcon();
-                var c = LocalClient;
+                var local = LocalClient;
                 // With no "Agent" service, both items are hidden. Otherwise Stop shows only while
                 // the local client is connected.
                 if (ServiceExists)
                 {
-                    if (c!=null && c.connected)
+                    if (local!=null && local.connected)
                     {
                         startService.Visibility = Visibility.Collapsed;
                         stopService.Visibility = Visibility.Visible;
@@ -403,10 +402,10 @@ namespace AgentNotifications
             });
             // The mDNS query is re-sent every third tick, i.e. about every 6 seconds plus the time
             // the ticks take. The clients and known URLs are kept.
-            ic++;
-            if (ic >= 3)
+            tickCount++;
+            if (tickCount >= 3)
             {
-                ic = 0;
+                tickCount = 0;
                 discovery.Requery(false);
             }
             pollTimer.Start();

@@ -31,7 +31,7 @@ namespace AgentNotifications
         /// and stops at the last entry, so retries come after 1, 2, 4 and 8 seconds and then every
         /// 30 seconds until a refresh succeeds.
         /// </summary>
-        public int[] retryIndexes = new int[] { 1, 2, 4, 8, 30 };
+        public int[] retryDelays = new int[] { 1, 2, 4, 8, 30 };
         public int retryIndex = 0;
         public bool connected = false;
         public string unique;
@@ -318,9 +318,9 @@ namespace AgentNotifications
         {
             if (!connected)
             {          
-                if ((DateTime.UtcNow - _lastPing).TotalSeconds > retryIndexes[retryIndex])
+                if ((DateTime.UtcNow - _lastPing).TotalSeconds > retryDelays[retryIndex])
                 {
-                    retryIndex = Math.Min(retryIndex + 1, retryIndexes.Length - 1);
+                    retryIndex = Math.Min(retryIndex + 1, retryDelays.Length - 1);
                     _ = Refresh();
                 }
             }
@@ -342,22 +342,22 @@ namespace AgentNotifications
                     using (MemoryStream ms = new MemoryStream())
                     {
                         await file.CopyToAsync(ms);
-                        if (ms.ToArray().Length != 0)
+                        if (ms.Length != 0)
                         {
-                            var bi3 = new BitmapImage();
-                            bi3.BeginInit();
+                            var bitmap = new BitmapImage();
+                            bitmap.BeginInit();
                             // OnLoad decodes the whole stream during EndInit, so the MemoryStream
                             // can be disposed afterwards.
-                            bi3.CacheOption = BitmapCacheOption.OnLoad;
+                            bitmap.CacheOption = BitmapCacheOption.OnLoad;
                             // CopyToAsync left the position at the end. Without rewinding, the
                             // decoder would read nothing.
                             ms.Seek(0, SeekOrigin.Begin);
-                            bi3.StreamSource = ms;
-                            bi3.EndInit();
+                            bitmap.StreamSource = ms;
+                            bitmap.EndInit();
                             // Frozen so the bitmap can be used from the UI thread even though it
                             // was built on whichever thread resumed after the await.
-                            bi3.Freeze();
-                            _preview = bi3;
+                            bitmap.Freeze();
+                            _preview = bitmap;
                             Notify("Preview");                  
                         }
                     }

@@ -59,16 +59,16 @@ namespace AgentNotifications
 
             foreach (string textpair in pairs)
             {
-                // Split by the fist :
+                // Split by the first :
                 var pair = textpair.Split(new char[] { ':' }, 2);
                 // Fragments without a colon are dropped.
                 if (pair.Length == 2)
                 {
-                    // Remove the blank and the last "
+                    // Remove the blanks and the quotes around the key
                     var key = pair[0].Trim().Trim(new char[] { '"' });
                     // Only the enclosing quotes, so an escaped quote at the end of the value stays.
                     var value = System.Text.RegularExpressions.Regex.Replace(pair[1].Trim(), "^\"|\"$", "");
-                    // Rremove \ of value
+                    // Remove the \ of escaped quotes in the value
                     value = value.Replace("\\\"", "\"");
                     dic[key] = value;
                 }

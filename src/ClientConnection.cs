@@ -234,9 +234,8 @@ namespace AgentNotifications
             unique = d.TryGetValue("unique", out var u) ? u : unique;
             connected = true;
 
-            bool armed;
             var armedStr = d.TryGetValue("armed", out var an) ? an : null;
-            armed = armedStr == "true";
+            var armed = armedStr == "true";
             status = armed ? Status.Armed : Status.Disarmed;
             var devices = d.TryGetValue("devices", out var dv) ? dv : "0";
             var active = d.TryGetValue("active", out var av) ? av : "0";

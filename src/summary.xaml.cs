@@ -23,8 +23,7 @@ namespace AgentNotifications
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            var resources = this.Resources;
-            var view = resources["cvs"] as CollectionViewSource;
+            var view = Resources["cvs"] as CollectionViewSource;
             if (view != null)
             {
                 // Set on Loaded so the list shows the shared client collection.

@@ -56,19 +56,16 @@ namespace AgentNotifications.Tests
         [Fact]
         public async Task UnreachableOrFailingServerAsksToCheckTheFirewall()
         {
-            var client = new ClientConnection(new Uri($"http://localhost:{TestServer.FreePort()}/"));
-            await Until(() => client.Summary != null);
-            Assert.Equal(LocRm.GetString("checkfirewall"), client.Summary);
-            Assert.Equal(Visibility.Collapsed, client.ConnectedVisibility);
-            client.Close();
-
             // An error status other than 401 is a failure too, not an empty status.
             using var server = new TestServer(ctx => ctx.Response.StatusCode = 500);
-            var failing = new ClientConnection(server.Url);
-            await Until(() => failing.Summary != null);
-            Assert.Equal(LocRm.GetString("checkfirewall"), failing.Summary);
-            Assert.Equal(Visibility.Collapsed, failing.ConnectedVisibility);
-            failing.Close();
+            foreach (var url in new[] { new Uri($"http://localhost:{TestServer.FreePort()}/"), server.Url })
+            {
+                var client = new ClientConnection(url);
+                await Until(() => client.Summary != null);
+                Assert.Equal(LocRm.GetString("checkfirewall"), client.Summary);
+                Assert.Equal(Visibility.Collapsed, client.ConnectedVisibility);
+                client.Close();
+            }
         }
 
         [Fact]
